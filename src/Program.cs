@@ -111,7 +111,7 @@ namespace BladePCPowerSettings
                     // Skips the per-user class hives that HKU lists beside each user hive.
                     if (!defaultUserHiveName.EndsWith("_Classes"))
                     {
-                        CopyRegKey(Registry.CurrentUser, "Control Panel\\PowerCfg", Registry.Users.OpenSubKey(defaultUserHiveName), "Control Panel\\PowerCfg");
+                        CopyRegKey(Registry.CurrentUser, "Control Panel\\PowerCfg", Registry.Users.OpenSubKey(defaultUserHiveName, true), "Control Panel\\PowerCfg");
                     }
                 }
 
