@@ -16,9 +16,10 @@ namespace BladePCPowerSettings.Tests
 
         private int Run(bool onXp)
         {
-            foreach (String file in Directory.GetFiles(stubs + "/registry", "*", SearchOption.AllDirectories))
+            String source = stubs + "/registry";
+            foreach (String file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
-                String copy = root + file.Substring(stubs.Length + 9);
+                String copy = root + file.Substring(source.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
