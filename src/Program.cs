@@ -39,6 +39,7 @@ namespace BladePCPowerSettings
             Process p = Process.Start(proc);
             // Waiting keeps the steps in order: the hive must be loaded before HKU is enumerated.
             p.WaitForExit();
+            p.Close();
         }
 
         public static void CopyRegKey(RegistryKey SourceKey, String SourceSubKey,RegistryKey DestinationKey,String DestinationSubKey)
@@ -111,7 +112,10 @@ namespace BladePCPowerSettings
                     // Skips the per-user class hives that HKU lists beside each user hive.
                     if (!defaultUserHiveName.EndsWith("_Classes"))
                     {
-                        CopyRegKey(Registry.CurrentUser, "Control Panel\\PowerCfg", Registry.Users.OpenSubKey(defaultUserHiveName, true), "Control Panel\\PowerCfg");
+                        RegistryKey hive = Registry.Users.OpenSubKey(defaultUserHiveName, true);
+                        CopyRegKey(Registry.CurrentUser, "Control Panel\\PowerCfg", hive, "Control Panel\\PowerCfg");
+                        // An open key keeps its hive in use, and reg.exe can't unload a hive in use.
+                        hive.Close();
                     }
                 }
 
