@@ -107,12 +107,12 @@ namespace BladePCPowerSettings
                 // enumerate all currently loaded user hives
                 RegistryKey users = Registry.Users;
 
-                foreach (String defaultUserHiveName in users.GetSubKeyNames()) 
+                foreach (String userHiveName in users.GetSubKeyNames()) 
                 {
                     // Skips the per-user class hives that HKU lists beside each user hive.
-                    if (!defaultUserHiveName.EndsWith("_Classes"))
+                    if (!userHiveName.EndsWith("_Classes"))
                     {
-                        RegistryKey hive = Registry.Users.OpenSubKey(defaultUserHiveName, true);
+                        RegistryKey hive = Registry.Users.OpenSubKey(userHiveName, true);
                         CopyRegKey(Registry.CurrentUser, "Control Panel\\PowerCfg", hive, "Control Panel\\PowerCfg");
                         // An open key keeps its hive in use, and reg.exe can't unload a hive in use.
                         hive.Close();
