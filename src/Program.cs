@@ -59,8 +59,7 @@ namespace BladePCPowerSettings
                 {
                     foreach (String name in SKey.GetValueNames())
                     {
-                        Object o = SKey.GetValue(name);
-                        DKey.SetValue(name, o);
+                        DKey.SetValue(name, SKey.GetValue(name));
                     }
 
                     foreach (String subKeyName in SKey.GetSubKeyNames())
@@ -105,9 +104,7 @@ namespace BladePCPowerSettings
                 Thread.Sleep(0);
 
                 // enumerate all currently loaded user hives
-                RegistryKey users = Registry.Users;
-
-                foreach (String userHiveName in users.GetSubKeyNames()) 
+                foreach (String userHiveName in Registry.Users.GetSubKeyNames()) 
                 {
                     // Skips the per-user class hives that HKU lists beside each user hive.
                     if (!userHiveName.EndsWith("_Classes"))
